@@ -60,7 +60,7 @@ internal class Program
         }
     }
 
-    static async Task<int> Main(string[] args)
+    internal static async Task<int> Main(string[] args)
     {
         try
         {
