@@ -59,8 +59,6 @@ internal static class ArmProjects
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        // Build servers left running would hold the redirected output open after dotnet has exited.
-        start.ArgumentList.Add("--disable-build-servers");
 
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();

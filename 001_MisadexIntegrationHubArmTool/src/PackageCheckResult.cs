@@ -3,7 +3,7 @@ using Misadex.IntegrationHub.Data.Entities;
 namespace Misadex.IntegrationHub.ArmTool;
 
 /// <summary>
-/// What checking one zip as an upload would found: the error that refuses it, else the package read and its
+/// What a check of one zip, made as an upload would make it, found: the error that refuses it, else the package read and its
 /// warnings; Notes leave the status alone.
 /// </summary>
 internal record PackageCheckResult(string Zip, string? Error, List<string> Messages, List<string> Notes, ArmPackageInfo? Package)
