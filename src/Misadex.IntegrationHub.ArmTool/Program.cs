@@ -52,7 +52,7 @@ internal class Program
             // The text after '+' in the informational version, such as a source revision, is
             // dropped so only the version itself is shown.
             var informational = typeof(Program).Assembly
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion.Split('+')[0];
             // Falls back to the assembly version, then to "unknown", when no informational version
             // is present.
@@ -83,14 +83,14 @@ internal class Program
 
     private static int printVersion()
     {
-        System.Console.WriteLine($"misadex-arm {ToolVersion}");
+        Console.WriteLine($"misadex-arm {ToolVersion}");
         return 0;
     }
 
     private static int usageError(string? message)
     {
-        if (message != null) System.Console.Error.WriteLine(message);
-        System.Console.Error.WriteLine(usage);
+        if (message != null) Console.Error.WriteLine(message);
+        Console.Error.WriteLine(usage);
         return 2;
     }
 
@@ -127,7 +127,7 @@ internal class Program
         var projects = ArmProjects.Find(source, filters, excludes);
         if (projects.Count == 0)
         {
-            System.Console.Error.WriteLine($"No arm found below {source}" + (filters.Count > 0 ? $" matching {string.Join(", ", filters)}" : "") + ".");
+            Console.Error.WriteLine($"No arm found below {source}" + (filters.Count > 0 ? $" matching {string.Join(", ", filters)}" : "") + ".");
             return 1;
         }
 
@@ -143,11 +143,11 @@ internal class Program
                 var name = Path.GetFileNameWithoutExtension(project.Name);
                 if (await ArmProjects.OptsOutAsync(project))
                 {
-                    System.Console.WriteLine($"Skipping {name}: MisadexArmPack is false in its project");
+                    Console.WriteLine($"Skipping {name}: MisadexArmPack is false in its project");
                     rows.Add(new("SKIPPED", "", "", name, "", "", "MisadexArmPack is false in the project", ""));
                     continue;
                 }
-                System.Console.WriteLine($"Publishing {name}");
+                Console.WriteLine($"Publishing {name}");
                 var zip = Path.Combine(outputDir, name + ".zip");
 
                 // Only InvalidOperationException becomes a FAILED row and the loop moves on to the
@@ -188,7 +188,7 @@ internal class Program
         // SKIPPED rows are left out of both counts, so with 5 rows, 1 skipped and 1 failed, the
         // line reads "3 of 4 arms zipped".
         var packed = rows.Count - skipped;
-        System.Console.WriteLine($"{packed - failed} of {packed} arms zipped to {outputDir}" +
+        Console.WriteLine($"{packed - failed} of {packed} arms zipped to {outputDir}" +
             (skipped > 0 ? $", {skipped} skipped" : "") + $" (checked by misadex-arm {ToolVersion})");
         return ExitCode.For(rows.Select(r => r.Status), strict);
     }
@@ -215,7 +215,7 @@ internal class Program
         finally { if (Directory.Exists(work)) Directory.Delete(work, recursive: true); }
 
         if (json)
-            System.Console.WriteLine(JsonSerializer.Serialize(results.Select(r => new { r.Zip, r.Status, r.Accepted, r.Error, r.Messages, r.Notes, r.Package }), jsonOptions));
+            Console.WriteLine(JsonSerializer.Serialize(results.Select(r => new { r.Zip, r.Status, r.Accepted, r.Error, r.Messages, r.Notes, r.Package }), jsonOptions));
         else
             report(results.Select(r => new ManifestRow(r.Status, r.Key, r.Package?.Version.ToString() ?? "", Path.GetFileName(r.Zip), r.Zip, r.Upload, string.Join("; ", r.Messages), string.Join("; ", r.Notes))).ToList());
         return ExitCode.For(results.Select(r => r.Status), strict);
@@ -245,7 +245,7 @@ internal class Program
         List<ManifestRow> rows;
         try
         {
-            System.Console.WriteLine($"Building {name}");
+            Console.WriteLine($"Building {name}");
             var build = Path.Combine(work, "build");
             await ArmProjects.BuildAsync(file, configuration, build);
 
@@ -293,16 +293,16 @@ internal class Program
         // Trailing padding is trimmed so the last column leaves no trailing spaces.
         string Line(IEnumerable<string> values) => string.Join("  ", values.Select((v, c) => v.PadRight(widths[c]))).TrimEnd();
 
-        System.Console.WriteLine();
-        System.Console.WriteLine(Line(columns));
-        System.Console.WriteLine(Line(widths.Select(w => new string('-', w))));
-        foreach (var row in cells) System.Console.WriteLine(Line(row));
-        System.Console.WriteLine();
+        Console.WriteLine();
+        Console.WriteLine(Line(columns));
+        Console.WriteLine(Line(widths.Select(w => new string('-', w))));
+        foreach (var row in cells) Console.WriteLine(Line(row));
+        Console.WriteLine();
 
         foreach (var row in rows.Where(r => r.Messages.Length > 0))
-            System.Console.WriteLine($"{row.Status} {row.Project}: {row.Messages}");
+            Console.WriteLine($"{row.Status} {row.Project}: {row.Messages}");
         foreach (var row in rows.Where(r => r.Notes.Length > 0))
-            System.Console.WriteLine($"NOTE {row.Project}: {row.Notes}");
+            Console.WriteLine($"NOTE {row.Project}: {row.Notes}");
     }
 
     private static void writeManifest(string path, List<ManifestRow> rows)
