@@ -682,16 +682,16 @@ namespace Misadex.IntegrationHub.Data.Services
         /// The version of the arm, read from the file version attribute — <c>dotnet publish</c> copies
         /// <c>&lt;Version&gt;</c> of the project file into it. The assembly version is the fallback.
         /// </summary>
-        private static Version readVersion(Assembly entryAssembly, string fileName)
+        private static Version readVersion(Assembly assembly, string fileName)
         {
             // The file version is a free string; one that does not parse as Version, such as one
             // with a text suffix, falls back to the assembly version.
-            if (Version.TryParse(attributeNamed(entryAssembly.GetCustomAttributesData(), fileVersionAttribute)?.ConstructorArguments.FirstOrDefault().Value as string, out Version? informational))
+            if (Version.TryParse(attributeNamed(assembly.GetCustomAttributesData(), fileVersionAttribute)?.ConstructorArguments.FirstOrDefault().Value as string, out Version? fileVersion))
             {
-                return informational;
+                return fileVersion;
             }
 
-            return entryAssembly.GetName().Version
+            return assembly.GetName().Version
                 ?? throw new DataRuleBrokenException($"'{fileName}' carries no assembly version. The package version is read from the arm's own "
                     + $"assembly, so set <Version> in the arm's project file.");
         }
@@ -822,10 +822,10 @@ namespace Misadex.IntegrationHub.Data.Services
             {
                 return assembly.GetTypes();
             }
-            catch (ReflectionTypeLoadException traversal)
+            catch (ReflectionTypeLoadException ex)
             {
                 // Types holds null for every type that failed to load; callers skip nulls.
-                return traversal.Types;
+                return ex.Types;
             }
             catch (Exception)
             {
